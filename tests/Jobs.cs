@@ -61,7 +61,7 @@ namespace DeskSnap.Tests
             Host.Stand("You");
             Host.Place("You", -0.5f, -2, 0);
             Host.Box(new Vector3(-1f, 0.9f, 0), new Vector3(0.1f, 0.5f, 0.5f));
-            Host.Box(new Vector3(2.86f, 0.3f, 0.5f), new Vector3(1, 0.4f, 1));
+            Host.Box(new Vector3(2.86f, 0.3f, 0), new Vector3(1, 0.4f, 1));
             Host.Sit("You");
             Host.Run(0.1f);
             AssertAt(me, -0.5f, -2);
