@@ -34,6 +34,7 @@ namespace UnityEngine
             if (o is GameObject go)
             {
                 foreach (var child in go.transform.Children.ToList()) Destroy(child.gameObject);
+                go.transform.SetParent(null, false);
                 foreach (var c in go.Components.ToList()) Destroy(c);
                 GameObject.All.Remove(go);
             }

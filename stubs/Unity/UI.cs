@@ -1,6 +1,5 @@
 // Stand-in for Unity's UI canvases and TextMeshPro: they hold what they are set to; text is measured
 // from its length and font size, as the default font comes out.
-using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
