@@ -1,4 +1,5 @@
 using System.Linq;
+using HarmonyLib;
 using OnTogetherMods.Shared;
 using TMPro;
 using UnityEngine;
@@ -44,6 +45,8 @@ namespace DeskSnap.Tests
         [Fact]
         public void ATextBoxIsMeasuredDrawnWhereGivenAndShownOnlyWhileDrawn()
         {
+            // measured and drawn from outside OnGUI, as in Update, by the first box of the process
+            AccessTools.StaticFieldRefAccess<bool>(typeof(TextBox), "_lookedForBox") = false;
             var box = new TextBox("Test", TextAlignmentOptions.Center);
             bool Shown() => Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Any(c => c.name == "OnTogetherMods Test");
             Assert.Equal(new Vector2(132, 42), box.Measure("Desk Snap on"));

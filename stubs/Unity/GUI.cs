@@ -50,7 +50,10 @@ namespace UnityEngine
 
     public static class GUI
     {
-        public static GUISkin skin { get; } = new();
+        // As in Unity, the skin can be read only while OnGUI runs.
+        public static GUISkin skin => InGui ? Skin : throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
+        private static readonly GUISkin Skin = new();
+        internal static bool InGui;
 
         // The host's: what the last repaint drew, a texture or a box's text with its rect.
         public static readonly List<(Rect Rect, Texture Texture, string Text)> Drawn = new();

@@ -282,7 +282,9 @@ namespace UnityEngine
         {
             var mouse = Input.mousePosition;
             Event.current = new Event { type = type, button = 0, mousePosition = new Vector2(mouse.x, Screen.height - mouse.y) };
-            SendAll("OnGUI");
+            GUI.InGui = true;
+            try { SendAll("OnGUI"); }
+            finally { GUI.InGui = false; }
         }
 
         private static void SendAll(string message)

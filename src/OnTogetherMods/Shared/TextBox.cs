@@ -208,7 +208,18 @@ namespace OnTogetherMods.Shared
             {
                 _lookedForBox = true;
                 // GUI.skin's `box` is the texture an IMGUI box draws
-                var style = GUI.skin.box;
+                GUIStyle style;
+                try
+                {
+                    style = GUI.skin.box;
+                }
+                catch (ArgumentException)
+                {
+                    // Unity lets the skin be read only inside OnGUI, so a box first drawn or measured
+                    // from Update goes without the texture, and the next one built looks again.
+                    _lookedForBox = false;
+                    return null;
+                }
                 // A skin without a background texture leaves the sprite null, and Build falls back
                 // to a flat colour.
                 var texture = style.normal.background;
