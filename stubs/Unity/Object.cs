@@ -283,8 +283,8 @@ namespace UnityEngine
             var mouse = Input.mousePosition;
             Event.current = new Event { type = type, button = 0, mousePosition = new Vector2(mouse.x, Screen.height - mouse.y) };
             GUI.InGui = true;
-            try { SendAll("OnGUI"); }
-            finally { GUI.InGui = false; }
+            SendAll("OnGUI");
+            GUI.InGui = false;
         }
 
         private static void SendAll(string message)
