@@ -1,7 +1,3 @@
-using OnTogetherMods.Shared;
-using UnityEngine;
-using Shared = OnTogetherMods.Shared;
-
 namespace DeskSnap
 {
     // The mod's own icon

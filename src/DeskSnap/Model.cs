@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 
 namespace DeskSnap

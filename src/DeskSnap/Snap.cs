@@ -1,6 +1,4 @@
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace DeskSnap
 {
