@@ -149,7 +149,7 @@ namespace DeskSnap
                 var matrix = renderer.transform.localToWorldMatrix;
                 // Per part, only so the debug log can report each part's width; the edges are
                 // merged into the span afterwards.
-                float gLeft = float.MaxValue, gRight = float.MinValue;
+                float partLeft = float.MaxValue, partRight = float.MinValue;
                 // every corner of the mesh's bounding box, taken into the world and then
                 // into the player's frame
                 for (var corner = 0; corner < 8; corner++)
@@ -163,17 +163,17 @@ namespace DeskSnap
                     var relative = matrix.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, point)) - feet;
                     var along = Vector3.Dot(relative, side);
                     var depth = Vector3.Dot(relative, ahead);
-                    gLeft = Mathf.Min(gLeft, along);
-                    gRight = Mathf.Max(gRight, along);
+                    partLeft = Mathf.Min(partLeft, along);
+                    partRight = Mathf.Max(partRight, along);
                     span.Back = Mathf.Min(span.Back, depth);
                     span.Front = Mathf.Max(span.Front, depth);
                 }
-                span.Left = Mathf.Min(span.Left, gLeft);
-                span.Right = Mathf.Max(span.Right, gRight);
+                span.Left = Mathf.Min(span.Left, partLeft);
+                span.Right = Mathf.Max(span.Right, partRight);
                 any = true;
                 if (debug)
                 {
-                    Plugin.Log.LogInfo(string.Format("  {0}'s desk part {1}: {2:0.00} to {3:0.00} across.", Game.NameOf(player), renderer.name, gLeft, gRight));
+                    Plugin.Log.LogInfo(string.Format("  {0}'s desk part {1}: {2:0.00} to {3:0.00} across.", Game.NameOf(player), renderer.name, partLeft, partRight));
                 }
             }
             // nothing measured, or a size no desk has: the usual size instead
@@ -233,7 +233,7 @@ namespace DeskSnap
             }
             // the two lists are parallel; an animation listed both as a desk one and as not
             // is left out of both
-            var listed = new HashSet<int>();
+            var listedBoth = new HashSet<int>();
             // Lists of unequal length are read only as far as the shorter one.
             for (var i = 0; i < anims.Count && i < isDesk.Count; i++)
             {
@@ -242,12 +242,12 @@ namespace DeskSnap
                 // ends up in neither.
                 if ((isDesk[i] ? NoDeskAnims : DeskAnims).Contains(anims[i]))
                 {
-                    listed.Add(anims[i]);
+                    listedBoth.Add(anims[i]);
                 }
                 forDesk.Add(anims[i]);
             }
-            DeskAnims.ExceptWith(listed);
-            NoDeskAnims.ExceptWith(listed);
+            DeskAnims.ExceptWith(listedBoth);
+            NoDeskAnims.ExceptWith(listedBoth);
         }
     }
 

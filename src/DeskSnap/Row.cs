@@ -10,7 +10,7 @@ namespace DeskSnap;
 internal static class Row
 {
     // How far two desks can cover each other sideways before we call it an overlap.
-    private const float Overlap = 0.05f;
+    private const float OverlapTolerance = 0.05f;
 
     // How many seats along a row we walk before giving up.
     private const int MaxChain = 8;
@@ -97,7 +97,7 @@ internal static class Row
 
     /// <summary>True when a desk at `spot` covers another desk sideways by more than the tolerance.</summary>
     public static bool Overlaps(Vector3 spot, Quaternion facing, Span mine, Seat other)
-        => OverlapWith(spot, facing, mine, other, out _) > Overlap;
+        => OverlapWith(spot, facing, mine, other, out _) > OverlapTolerance;
 
     /// <summary>
     /// How far two desks cover each other sideways, in `spot`'s local frame; 0 when they are
@@ -128,7 +128,7 @@ internal static class Row
         foreach (var s in seats)
         {
             if (passed.Contains(s)) continue;
-            if (OverlapWith(spot, facing, mine, s, out var across) <= Overlap) continue;
+            if (OverlapWith(spot, facing, mine, s, out var across) <= OverlapTolerance) continue;
 
             if (Mathf.Abs(across) < bestReach)
             {
@@ -155,7 +155,7 @@ internal static class Row
         placed = new Vector3(spot.x, neighbour.Position.y, spot.z);
 
         // Must be on the same floor as the desk it's joining.
-        if (Ground(placed + Vector3.up * MaxSink, up: 0.45f, down: 0f, out var here))
+        if (Ground(placed + Vector3.up * MaxSink, up: 0.45f, down: 0f, out _))
         {
             why = "the ground is higher there";
             return false;
@@ -175,9 +175,9 @@ internal static class Row
         // The box is shrunk by the overlap tolerance on each side but never below it, so touching
         // a neighbour's edge or the floor does not count as blocked.
         var half = new Vector3(
-            Mathf.Max(Overlap, mine.Width / 2f - Overlap),
+            Mathf.Max(OverlapTolerance, mine.Width / 2f - OverlapTolerance),
             0.35f,
-            Mathf.Max(Overlap, (mine.Front - mine.Back) / 2f - Overlap));
+            Mathf.Max(OverlapTolerance, (mine.Front - mine.Back) / 2f - OverlapTolerance));
         foreach (var hit in Physics.OverlapBox(center, half, facing, Mask, QueryTriggerInteraction.Ignore))
         {
             if (IsIgnored(hit)) continue;
