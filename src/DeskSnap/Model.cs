@@ -286,7 +286,7 @@ namespace DeskSnap
         public static bool IsFreeFocus(PlayerFocusController me)
         {
             // Both the public focus area and the private active one have to be empty.
-            return me.CurrentFocusAreaController == null && Game.ActiveFocusArea(me) == null;
+            return me.CurrentFocusAreaController == null && ActiveFocusArea(me) == null;
         }
 
         // Whether Emote Sync is joining a focus right now. It is looked up once; without it,
@@ -296,7 +296,7 @@ namespace DeskSnap
             if (!_lookedForEmoteSync)
             {
                 _lookedForEmoteSync = true;
-                BepInEx.PluginInfo info;
+                PluginInfo info;
                 if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(EmoteSyncGuid, out info) && info.Instance != null)
                 {
                     var type = info.Instance.GetType().Assembly.GetType("EmoteSync.FocusJoin");

@@ -296,7 +296,7 @@ internal sealed class SnapController : MonoBehaviour
 
         if (!Row.TryPlace(target, side, mine, seats, S.Gap.Value, out var place, out var why))
         {
-            message = $"No room next to {OnTogetherMods.Shared.PlayerNames.ForText(target.Name)}'s desk: {why}";
+            message = $"No room next to {PlayerNames.ForText(target.Name)}'s desk: {why}";
             Plugin.Log.LogInfo($"No room next to {target.Name}'s desk: {why}.");
             return SnapResult.NoRoom;
         }
@@ -328,7 +328,7 @@ internal sealed class SnapController : MonoBehaviour
         _nextCheck = Time.unscaledTime + CheckEvery;
 
         var name = place.Neighbour.Name;
-        message = $"Snapped next to {OnTogetherMods.Shared.PlayerNames.ForText(name)}'s desk. " +
+        message = $"Snapped next to {PlayerNames.ForText(name)}'s desk. " +
                   $"Press {S.ToggleKey.Value} to turn snapping off.";
         Plugin.Log.LogInfo($"Snapped next to {name}'s desk (moved {moved:0.00} m).");
         return SnapResult.Snapped;

@@ -37,7 +37,7 @@ namespace DeskSnap
         {
             Log = Logger;
             Settings = new Settings(Config);
-            new HarmonyLib.Harmony(PluginGuid).PatchAll();
+            new Harmony(PluginGuid).PatchAll();
             OnTogetherMods.Shared.IconBar.Patch();
 
             _host = new UnityEngine.GameObject("DeskSnap");
