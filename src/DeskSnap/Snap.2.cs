@@ -195,7 +195,7 @@ internal sealed class SnapController : MonoBehaviour
     {
         var on = !S.Enabled.Value;
         // Settings are saved on change, so the toggled state lasts across games.
-        S.Enabled.Value = on; // also saves it across games
+        S.Enabled.Value = on;
         _joinUntil = 0f;
         _settleUntil = 0f;
 
